@@ -90,7 +90,7 @@ namespace Stubs
             }
             catch (Exception)
             {
-                // El socket se cerró: el servidor se detuvo.
+                // The socket was closed: the server stopped.
             }
         }
 
@@ -107,7 +107,7 @@ namespace Stubs
             }
             catch (Exception)
             {
-                // El socket se cerró: el servidor se detuvo.
+                // The socket was closed: the server stopped.
             }
         }
 
@@ -150,7 +150,7 @@ namespace Stubs
                 }
                 catch (IOException)
                 {
-                    // El cliente se fue sin avisar.
+                    // The client left without a word.
                 }
             }
         }
