@@ -58,14 +58,15 @@ namespace ValdaVex.Tests
         }
 
 
-        private string Run(string valDbName, string valBakName = "demo.bak", string valZipName = "demo.zip", string valSAPwd = _SAPwd)
+        private string Run(string valDbName, string valBakName = "demo.bak", string valZipName = "demo.zip", string valSAPwd = _SAPwd,
+            string valWorkingDirectory = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono")
             {
-                WorkingDirectory = AppFolder(),
+                WorkingDirectory = valWorkingDirectory ?? AppFolder(),
                 RedirectStandardOutput = true,
             };
-            foreach (string arg in new[] { "ValdaVex.exe", "INSTANCENAME=" + _InstanceName, "SAPWD=" + valSAPwd, "DBNAME=" + valDbName,
+            foreach (string arg in new[] { Path.Combine(AppFolder(), "ValdaVex.exe"), "INSTANCENAME=" + _InstanceName, "SAPWD=" + valSAPwd, "DBNAME=" + valDbName,
                 "ZIPFILE=" + valZipName, "BAKFILE=" + valBakName })
             {
                 info.ArgumentList.Add(arg);
@@ -116,11 +117,12 @@ namespace ValdaVex.Tests
                 "<values><value name=\"SQLPath\" type=\"string\">" + sqlPath + "</value></values>");
             File.WriteAllBytes(Path.Combine(AppFolder(), "demo.bak"), _Backup);
 
-            string output = Run("DEMO1");
+            // Un nombre de más de 20 caracteres se restaura y se valida completo.
+            string output = Run("DEMO_SUCURSAL_NORTE_2026");
 
             Assert.Contains("Exit code: 0" + Environment.NewLine, output);
             Assert.Equal(_Backup, File.ReadAllBytes(Path.Combine(sqlPath, "Backup", "demo.bak")));
-            Assert.True(File.Exists(ServerPath("Data", "DEMO1.mdf")));
+            Assert.True(File.Exists(ServerPath("Data", "DEMO_SUCURSAL_NORTE_2026.mdf")));
         }
 
 
@@ -152,6 +154,18 @@ namespace ValdaVex.Tests
 
 
         [Fact]
+        public void WrongSAPasswordKeepsBakBesideProgram()
+        {
+            File.WriteAllBytes(Path.Combine(AppFolder(), "demo.bak"), _Backup);
+
+            string output = Run("DEMO1", valSAPwd: "Mala");
+
+            Assert.Contains("Exit code: 4" + Environment.NewLine, output);
+            Assert.Equal(_Backup, File.ReadAllBytes(Path.Combine(AppFolder(), "demo.bak")));
+        }
+
+
+        [Fact]
         public void RestoresBakUnpackedFromZip()
         {
             using (ZipArchive zip = ZipFile.Open(Path.Combine(AppFolder(), "demo.zip"), ZipArchiveMode.Create))
@@ -164,6 +178,13 @@ namespace ValdaVex.Tests
 
             Assert.Contains("Proceso Finalizado", output);
             Assert.Equal(_Backup, File.ReadAllBytes(ServerPath("Data", "DEMO1.mdf")));
+
+            // Iniciado desde otra carpeta, descomprime igual junto al programa.
+            File.Delete(Path.Combine(AppFolder(), "demo.bak"));
+            output = Run("DEMO2", valZipName: Path.Combine(AppFolder(), "demo.zip"), valWorkingDirectory: _Folder);
+
+            Assert.Contains("Proceso Finalizado", output);
+            Assert.Equal(_Backup, File.ReadAllBytes(ServerPath("Data", "DEMO2.mdf")));
         }
 
 

@@ -55,7 +55,7 @@ namespace ValdaVex
                     string sqlBackupPath = SQLBackupPath(instanceName, saPwd);
                     if (IsReadyToCopyBackup(zipFileName, bakFileName, ref detExitCode))
                     {
-                        if (CopyBackup(AppPath(), sqlBackupPath, bakFileName))
+                        if (sqlBackupPath != "" && CopyBackup(AppPath(), sqlBackupPath, bakFileName))
                         {
                             detExitCode = RestoreBackup(instanceName, saPwd, dbName, Path.Combine(sqlBackupPath, bakFileName));
                             if (detExitCode == 0)
@@ -130,7 +130,8 @@ namespace ValdaVex
         private static bool Unzip(string valAppPath, string valZipFileName, string valBakName)
         {
             Console.WriteLine("Descomprimiendo archivos...");
-            Shell(Path.Combine(valAppPath, "unzip.exe"), "-o \"" + valZipFileName + "\"", true, -1, ProcessWindowStyle.Normal);
+            // Se descomprime en valAppPath, sin la barra final que escaparía la comilla de cierre.
+            Shell(Path.Combine(valAppPath, "unzip.exe"), "-o \"" + valZipFileName + "\" -d \"" + valAppPath.TrimEnd('\\') + "\"", true, -1, ProcessWindowStyle.Normal);
             return FileExists(Path.Combine(valAppPath, valBakName));
         }
 
@@ -288,8 +289,8 @@ namespace ValdaVex
         {
             StringBuilder stb = new StringBuilder();
             stb.AppendLine("DECLARE @ruta nvarchar(256);");
-            stb.AppendLine("DECLARE @nombreBD varchar(20);");
-            stb.AppendLine("DECLARE @nombreEsc nvarchar(64);");
+            stb.AppendLine("DECLARE @nombreBD varchar(128);");
+            stb.AppendLine("DECLARE @nombreEsc nvarchar(256);");
             stb.AppendLine("SET @nombreBD='" + valDbName.Replace("'", "''") + "'");
             stb.AppendLine("SET @nombreEsc = REPLACE(@nombreBD, '''', '''''');");
             stb.AppendLine("SET @ruta = (SELECT SUBSTRING(filename, 1, CHARINDEX(N'master.mdf', LOWER(filename)) - 1)");
