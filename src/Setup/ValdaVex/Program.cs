@@ -36,11 +36,10 @@ namespace ValdaVex
                 + " " + DateTime.UtcNow.ToShortTimeString());
             Console.WriteLine("****************************************************");
             _ErrorCode = eMountDbErrorCodes.MissingValue;
-            int detExitCode = -1;
+            int exitCode = -1;
             if (args == null)
             {
-                DisplayInfo(ref
-                    detExitCode, eMountDbErrorCodes.MissingValue, "Número de argumentos erróneos");
+                DisplayInfo(ref exitCode, eMountDbErrorCodes.MissingValue, "Número de argumentos erróneos");
                 
             }
             else
@@ -53,37 +52,37 @@ namespace ValdaVex
                     string zipFileName = GetArgumentValue(args, "ZIPFILE");
                     string bakFileName = GetArgumentValue(args, "BAKFILE");
                     string sqlBackupPath = SQLBackupPath(instanceName, saPwd);
-                    if (IsReadyToCopyBackup(zipFileName, bakFileName, ref detExitCode))
+                    if (IsReadyToCopyBackup(zipFileName, bakFileName, ref exitCode))
                     {
                         if (sqlBackupPath != "" && CopyBackup(AppPath(), sqlBackupPath, bakFileName))
                         {
-                            detExitCode = RestoreBackup(instanceName, saPwd, dbName, Path.Combine(sqlBackupPath, bakFileName));
-                            if (detExitCode == 0)
+                            exitCode = RestoreBackup(instanceName, saPwd, dbName, Path.Combine(sqlBackupPath, bakFileName));
+                            if (exitCode == 0)
                             {
-                                DisplayInfo(ref detExitCode, eMountDbErrorCodes.NoError, "Proceso Finalizado");
+                                DisplayInfo(ref exitCode, eMountDbErrorCodes.NoError, "Proceso Finalizado");
                             }
                         }
                         else
                         {
-                            DisplayInfo(ref detExitCode, eMountDbErrorCodes.ErrorAlCopiarBak, "No se pudo copiar el respaldo en "
+                            DisplayInfo(ref exitCode, eMountDbErrorCodes.ErrorAlCopiarBak, "No se pudo copiar el respaldo en "
                                 + sqlBackupPath);
                         }
                     }                    
                 }
                 catch (Exception ex)
                 {
-                    DisplayInfo(ref detExitCode, eMountDbErrorCodes.ErrorInesperado, ex.Message);
+                    DisplayInfo(ref exitCode, eMountDbErrorCodes.ErrorInesperado, ex.Message);
                 }
             }
-            if (detExitCode == 0
+            if (exitCode == 0
                 && _NroIntentosOpenConnection > 1)
             {
-                detExitCode = 17;
+                exitCode = 17;
             }     
-            Console.WriteLine("Exit code: " + detExitCode.ToString());
+            Console.WriteLine("Exit code: " + exitCode.ToString());
             Console.WriteLine("Finalizando....");
             Thread.Sleep(5000);
-            return detExitCode;
+            return exitCode;
         }
 
 
@@ -238,7 +237,7 @@ namespace ValdaVex
             {
                 Console.WriteLine("Estableciendo conexión al servidor de datos...");
                 SqlConnection sqlConnection = null;
-                if (DfOpenConnection(out sqlConnection, valInstanceName, valSAPwd))
+                if (OpenMasterConnection(out sqlConnection, valInstanceName, valSAPwd))
                 {
                     Console.WriteLine("ServerVersion: {0}", sqlConnection.ServerVersion);
                     Console.WriteLine("State: {0}", sqlConnection.State);
@@ -453,7 +452,7 @@ namespace ValdaVex
             {
                 Console.WriteLine("Estableciendo conexión al servidor de datos (1)...");
                 SqlConnection sqlConnection = null;
-                if (DfOpenConnection(out sqlConnection, valInstanceName, valSAPwd))
+                if (OpenMasterConnection(out sqlConnection, valInstanceName, valSAPwd))
                 {
                     StringBuilder stb = new StringBuilder();
                     stb.AppendLine("DECLARE @result nvarchar(4000);");
@@ -512,14 +511,14 @@ namespace ValdaVex
         /// <param name="outConnection">Salida de la conexión</param>
         /// <param name="valInstanceName">Instancia de base de datos</param>
         /// <param name="valSAPwd">Password del usuario 'SA'</param>
-        private static bool DfOpenConnection(out SqlConnection outConnection
+        private static bool OpenMasterConnection(out SqlConnection outConnection
             , string valInstanceName
             , string valSAPwd)
         {
             bool retVal = false;
             string useridConnString = "Data Source=(local)\\" + valInstanceName + ";Initial Catalog=master"
                                    + ";Persist Security Info=True;User ID=SA;Password=" + valSAPwd + ";";
-            string synconnec = "Data Source=(local)\\" + valInstanceName + ";Initial Catalog=master"
+            string trustedConnString = "Data Source=(local)\\" + valInstanceName + ";Initial Catalog=master"
                                    + ";Trusted_Connection=True;";
             outConnection = new SqlConnection(useridConnString);
             try
@@ -531,7 +530,7 @@ namespace ValdaVex
                 if (ex.Message.Contains("Login failed for user")
                     || (ex.Number == 18456 && ex.Class == 14))
                 {
-                    outConnection = new SqlConnection(synconnec);
+                    outConnection = new SqlConnection(trustedConnString);
                     retVal = TryOpenConnection(ref outConnection, valInstanceName);
                 }
                 else
