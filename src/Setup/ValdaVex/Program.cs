@@ -194,8 +194,7 @@ namespace ValdaVex
         private static string SQLBackupPath(string valInstanceName, string valSAPwd)
         {
             string retVal = string.Empty;
-            object result = "";
-            result = QueryLocalMachineValue("SOFTWARE\\Microsoft\\Microsoft SQL Server\\" + valInstanceName + "\\Setup", "SQLPath");
+            object result = QueryLocalMachineValue("SOFTWARE\\Microsoft\\Microsoft SQL Server\\" + valInstanceName + "\\Setup", "SQLPath");
             if (result != null)
             {
                 retVal = result.ToString();
@@ -219,8 +218,7 @@ namespace ValdaVex
         private static object QueryLocalMachineValue(string valSubKey, string valKeyName)
         {
             object retVal = null;
-            RegistryKey rk;
-            rk = Registry.LocalMachine.OpenSubKey(valSubKey);
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(valSubKey);
             if (rk != null)
             {
                 retVal = rk.GetValue(valKeyName);
