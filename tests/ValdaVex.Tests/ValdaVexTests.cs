@@ -7,14 +7,14 @@ using System.Reflection;
 using System.Text;
 using Xunit;
 
-// El stand-in de SQL Server escucha en UDP 1434, un solo puerto: las pruebas corren una tras otra.
+// El sustituto de SQL Server escucha en UDP 1434, un solo puerto: las pruebas corren una tras otra.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ValdaVex.Tests
 {
     /// <summary>
     /// Ejecuta ValdaVex.exe con Mono, como lo hace un usuario, desde una carpeta nueva que tiene una copia del programa,
-    /// contra el stand-in de SQL Server en una carpeta nueva.
+    /// contra el sustituto de SQL Server en una carpeta nueva.
     /// </summary>
     public class ValdaVexTests : IDisposable
     {
